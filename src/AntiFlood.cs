@@ -155,7 +155,7 @@ namespace AntiFloodModule
             HttpContext.Current.Response.StatusCode = status;
             HttpContext.Current.Response.SubStatusCode = subStatus;
             HttpContext.Current.Response.StatusDescription = description;
-            HttpContext.Current.Response.End();
+            HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
 
         private async Task LogRequestAsync(HttpContext context, string log)

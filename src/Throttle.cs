@@ -1,0 +1,11 @@
+using System;
+
+namespace AntiFloodSettings
+{
+    public class Throttle
+    {
+        public TimeSpan Time { get; set; }
+
+        public int Count { get; set; }
+    }
+}
