@@ -11,6 +11,8 @@ namespace AntiFloodSettings
         private const string EQUALS = "=";
         private const string AND = "&";
 
+        private static readonly Regex getUrl = new Regex(GET_URL);
+
         public string Url { get; set; }
 
         public List<string> PostFields { get; set; } = new List<string>();
@@ -24,7 +26,7 @@ namespace AntiFloodSettings
 
         public string GetKey(string url)
         {
-            return Regex.Replace(url, GET_URL, match => Url);
+            return getUrl.Replace(url, match => Url, 1);
         }
     }
 }

@@ -26,6 +26,7 @@ namespace AntiFloodTests
             Assert.NotEqual(key, rule.GetKey("2.2.2.2 SESSIONID s GET /login?a=1 POST user=a"));
             Assert.NotEqual(key, rule.GetKey("1.1.1.1 SESSIONID t GET /login?a=1 POST user=a"));
             Assert.NotEqual(key, rule.GetKey("1.1.1.1 SESSIONID s GET /login?a=1 POST user=b"));
+            Assert.NotEqual(rule.GetKey("1.1.1.1 GET /login POST user=GET a"), rule.GetKey("1.1.1.1 GET /login POST user=GET b"));
         }
 
         [Fact]
