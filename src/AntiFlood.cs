@@ -2,6 +2,7 @@ using AntiFloodSettings;
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Caching;
@@ -28,7 +29,7 @@ namespace AntiFloodModule
 
         private static StreamWriter requestLogger = null;
         private static DateTime loggerDate = DateTime.MinValue;
-        private static object locker = null;
+        private static object locker = new object();
         public void Dispose()
         {
            
@@ -59,6 +60,7 @@ namespace AntiFloodModule
                     directory.Create();
                 }
 
+                requestLogger?.Dispose();
                 requestLogger = new StreamWriter(filePath, File.Exists(filePath), Encoding.Unicode);
             }
 
@@ -98,20 +100,17 @@ namespace AntiFloodModule
                     string key = throttleUrl.GetKey(url);
                     string cacheKey = URL_CACHE_KEY + key.GetHashCode().ToString(TOSTRING_HEX);
                     var cache = HttpRuntime.Cache;
-                    var cachedValue = cache[cacheKey] as int?;
-                    cachedValue = (cachedValue ?? 0) + 1;
-
-                    cache.Remove(cacheKey);
-                    cache.Add(
+                    var counter = new int[1];
+                    var cachedValue = cache.Add(
                         cacheKey,
-                        cachedValue,
+                        counter,
                         null,
                         DateTime.Now.Add(throttleUrl.Throttle.Time),
                         Cache.NoSlidingExpiration,
                         CacheItemPriority.AboveNormal,
-                        null);
+                        null) as int[] ?? counter;
 
-                    if (cachedValue > throttleUrl.Throttle.Count)
+                    if (Interlocked.Increment(ref cachedValue[0]) > throttleUrl.Throttle.Count)
                     {
                         BlockRequest(403, 502, TOO_MANY_REQUESTS);
                     }

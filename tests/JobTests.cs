@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace AntiFloodTests
@@ -8,7 +9,7 @@ namespace AntiFloodTests
     {
         private const string IP = "10.0.0.1";
         private const string SETTINGS = "{{Enabled:{0},EnableLogging:{1},LogPath:'~/App_Data/Logs/',WhiteIPs:['10.0.0.9'],WhiteUrls:['free']," +
-            "BlackUrls:[{{Url:'GET /login',Throttle:{{Time:'00:01:00',Count:2}}}}]}}";
+            "BlackUrls:[{{Url:'GET /login',Throttle:{{Time:'00:01:00',Count:2}}}},{{Url:'GET /slow',Throttle:{{Time:'00:00:01',Count:2}}}}]}}";
 
         private static SiteHost Start(string enabled, string enableLogging, out string site)
         {
@@ -24,6 +25,12 @@ namespace AntiFloodTests
             Assert.Equal(404, host.Get(IP, "login", "a=2"));
             Assert.Equal(403, host.Get(IP, "login", string.Empty));
             Assert.Equal(404, host.Get(IP, "other", string.Empty));
+
+            for (var i = 0; i < 4; i++)
+            {
+                Assert.Equal(404, host.Get(IP, "slow", string.Empty));
+                Thread.Sleep(600);
+            }
         }
 
         [Fact]
