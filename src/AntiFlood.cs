@@ -29,7 +29,7 @@ namespace AntiFloodModule
 
         private static StreamWriter requestLogger = null;
         private static DateTime loggerDate = DateTime.MinValue;
-        private static object locker = new object();
+        private static object locker = null;
         public void Dispose()
         {
            
@@ -185,7 +185,7 @@ namespace AntiFloodModule
         {
             if (locker == null)
             {
-                locker = new object();
+                Interlocked.CompareExchange(ref locker, new object(), null);
             }
 
             return locker;
