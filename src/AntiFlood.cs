@@ -41,7 +41,7 @@ namespace AntiFloodModule
 
             if (settings.Enabled)
             {
-                context.BeginRequest += Context_BeginRequestAsync;
+                context.BeginRequest += Context_BeginRequest;
             }
         }
 
@@ -67,7 +67,7 @@ namespace AntiFloodModule
             return requestLogger;
         }
 
-        private void Context_BeginRequestAsync(object sender, EventArgs e)
+        private void Context_BeginRequest(object sender, EventArgs e)
         {
             try
             {
